@@ -140,7 +140,8 @@ public class HerdingTarget : NetworkBehaviour
         }
     }
 
-    public void TransitionToWalkingState() => currentState = new HerdingTargetWalkingState();
+    /// <summary>Virtual only so that a test's lama can refuse to walk.</summary>
+    public virtual void TransitionToWalkingState() => currentState = new HerdingTargetWalkingState();
 
     public void TransitionToIdleState() => currentState = new HerdingTargetIdleState();
 
