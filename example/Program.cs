@@ -29,16 +29,16 @@ while ((line = Console.ReadLine()) != null)
         continue;
     }
 
-    var error = Run(words);
-    if (error == "quit")
+    var reply = Run(words);
+    if (reply == "quit")
     {
         PlayerLoop.Quit();
         return;
     }
 
-    if (error != null)
+    if (reply != null)
     {
-        Console.WriteLine(error);
+        Console.WriteLine(reply);
     }
 
     PlayerLoop.Frame(frame);
