@@ -1,6 +1,6 @@
 using BepInEx.Configuration;
 
-namespace SpellBrigadeLamaPen;
+namespace Earlier.SpellBrigadeLamaPen;
 
 /// <summary>
 /// Every setting, with its default, in one place. The defaults are written into

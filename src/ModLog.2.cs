@@ -4,7 +4,7 @@ using System.IO;
 using BepInEx;
 using BepInEx.Logging;
 
-namespace SpellBrigadeLamaPen;
+namespace Earlier.SpellBrigadeLamaPen;
 
 /// <summary>
 /// The mod's log: every line goes to the BepInEx console and to BepInEx/SpellBrigadeLamaPen.log.

@@ -1,9 +1,9 @@
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
-using SpellBrigadeLamaPen;
-using SpellBrigadeLamaPen.Game;
+using Earlier.SpellBrigadeLamaPen;
+using Earlier.SpellBrigadeLamaPen.Game;
 
-namespace SpellBrigadeLamaPen;
+namespace Earlier.SpellBrigadeLamaPen;
 
 /// <summary>
 /// Spell Brigade: keeps a charmed lama from walking back out once it has been herded into the pen.

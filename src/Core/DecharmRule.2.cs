@@ -1,4 +1,4 @@
-namespace SpellBrigadeLamaPen.Core;
+namespace Earlier.SpellBrigadeLamaPen.Core;
 
 /// <summary>
 /// Decides whether we should decharm a lama. Plain code, no il2cpp references, so it can be

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace SpellBrigadeLamaPen.Core;
+namespace Earlier.SpellBrigadeLamaPen.Core;
 
 /// <summary>
 /// Remembers what a lama looked like last time it was read, so the log only gets a line

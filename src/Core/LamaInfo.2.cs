@@ -1,4 +1,4 @@
-namespace SpellBrigadeLamaPen.Core;
+namespace Earlier.SpellBrigadeLamaPen.Core;
 
 /// <summary>
 /// What the mod needs to know about one lama: which object it is, whether

@@ -1,6 +1,6 @@
 using MathF = System.MathF;
 
-namespace SpellBrigadeLamaPen.Core;
+namespace Earlier.SpellBrigadeLamaPen.Core;
 
 /// <summary>
 /// A point on the ground plane (x and z).

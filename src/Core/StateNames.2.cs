@@ -1,6 +1,6 @@
 using System;
 
-namespace SpellBrigadeLamaPen.Core;
+namespace Earlier.SpellBrigadeLamaPen.Core;
 
 /// <summary>
 /// Turns a game type name into the short word used in logs: "HerdingTargetWalkingState"

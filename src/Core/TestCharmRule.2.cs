@@ -1,4 +1,4 @@
-namespace SpellBrigadeLamaPen.Core;
+namespace Earlier.SpellBrigadeLamaPen.Core;
 
 /// <summary>
 /// Which lamas of a run the test key (Ctrl+2) charms. Only lamas still outside the pen are of

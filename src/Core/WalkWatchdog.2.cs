@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace SpellBrigadeLamaPen.Core;
+namespace Earlier.SpellBrigadeLamaPen.Core;
 
 /// <summary>
 /// Notices a lama still walking a while after the mod changed it, as happens when a spot

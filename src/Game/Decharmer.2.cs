@@ -1,9 +1,9 @@
 using System;
 using Il2CppInterop.Runtime.InteropTypes;
-using SpellBrigadeLamaPen.Core;
+using Earlier.SpellBrigadeLamaPen.Core;
 using UnityEngine;
 
-namespace SpellBrigadeLamaPen.Game;
+namespace Earlier.SpellBrigadeLamaPen.Game;
 
 /// <summary>
 /// What happens to a lama the host saw standing charmed in the pen: the charm flag drops

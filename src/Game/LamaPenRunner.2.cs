@@ -1,8 +1,8 @@
 using System;
-using SpellBrigadeLamaPen;
+using Earlier.SpellBrigadeLamaPen;
 using UnityEngine;
 
-namespace SpellBrigadeLamaPen.Game;
+namespace Earlier.SpellBrigadeLamaPen.Game;
 
 /// <summary>
 /// Drives the lama watcher and the test key shortcuts. Kept as small as possible.

@@ -1,7 +1,7 @@
 using Il2CppInterop.Runtime;
-using SpellBrigadeLamaPen.Core;
+using Earlier.SpellBrigadeLamaPen.Core;
 
-namespace SpellBrigadeLamaPen.Game;
+namespace Earlier.SpellBrigadeLamaPen.Game;
 
 /// <summary>
 /// Takes one read-only picture of a lama. Nothing here ever changes the game.

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using SpellBrigadeLamaPen.Core;
+using Earlier.SpellBrigadeLamaPen.Core;
 
-namespace SpellBrigadeLamaPen.Game;
+namespace Earlier.SpellBrigadeLamaPen.Game;
 
 /// <summary>
 /// The heartbeat of the mod. Four times a second it finds the lamas of a running herding

@@ -1,8 +1,8 @@
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using SpellBrigadeLamaPen;
+using Earlier.SpellBrigadeLamaPen;
 using UnityEngine.InputSystem;
 
-namespace SpellBrigadeLamaPen.Game;
+namespace Earlier.SpellBrigadeLamaPen.Game;
 
 /// <summary>
 /// Two test presses while playing through a run as the host. Ctrl+1 starts a herding objective,
