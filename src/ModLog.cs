@@ -12,7 +12,7 @@ using BepInEx.Logging;
 namespace SpellBrigadeLamaPen;
 
 /// <summary>
-/// Layer 5 – observability. Everything goes to the BepInEx console AND to
+/// Everything goes to the BepInEx console AND to
 /// BepInEx/SpellBrigadeLamaPen.log, which is rotated on every start: the previous
 /// session's log is kept as SpellBrigadeLamaPen.prev.log.
 ///

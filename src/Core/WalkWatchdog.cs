@@ -7,7 +7,7 @@ namespace SpellBrigadeLamaPen.Core;
 /// <summary>
 /// After the decharm the lama is sent into the walking state toward a spot in the pen. If that
 /// spot cannot be reached, the lama keeps walking; this watchdog says when to stop it.
-/// Engine-free bookkeeping so Layer 2 does not have to remember timestamps.
+/// Engine-free bookkeeping so LamaWatcher does not have to remember timestamps.
 /// </summary>
 internal sealed class WalkWatchdog
 {

@@ -11,7 +11,7 @@
 namespace SpellBrigadeLamaPen.Game;
 
 /// <summary>
-/// Layer 3 – the decharm itself:
+/// The decharm itself:
 ///
 /// 1. <c>target.SetWillFollowHerders(false)</c> – the lama stops following the herders;
 /// 2. the lama is sent into the walking state toward a spot <see cref="Core.PenSpot"/> picks,

@@ -8,7 +8,7 @@ using UnityEngine;
 namespace SpellBrigadeLamaPen.Game;
 
 /// <summary>
-/// Layer 2's engine: a component on its own GameObject, found by nothing and destroying nothing.
+/// A component on its own GameObject, found by nothing and destroying nothing.
 /// Its Update runs once per rendered frame on the main thread, which is the same frame loop the
 /// game's own MonoBehaviours use, so every Il2Cpp object it touches is safe to touch.
 /// </summary>

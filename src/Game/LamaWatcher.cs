@@ -12,7 +12,7 @@ using UnityEngine;
 namespace SpellBrigadeLamaPen.Game;
 
 /// <summary>
-/// Layer 2: watches the herding objective's lamas and decharms the mod's rule matches.
+/// Watches the herding objective's lamas and decharms the mod's rule matches.
 ///
 /// One herd objective at a time. The objective comes from the spawn hook, else from a search every
 /// <see cref="LookupSeconds"/> (or every <see cref="SafetyLookupSeconds"/> while the spawn hook
