@@ -26,11 +26,11 @@ internal static class HerdSpawnHook
             // AccessTools.Method returns null when no such method exists. That case is turned into
             // an exception so it takes the same warning path as a failed patch, and On stays
             // false.
-            var typeInfo = HarmonyLib.AccessTools.Method(typeof(HerdingObjectiveManager), "OnNetworkSpawn")
+            var original = AccessTools.Method(typeof(HerdingObjectiveManager), "OnNetworkSpawn")
                            ?? throw new MissingMethodException(nameof(HerdingObjectiveManager), "OnNetworkSpawn");
             var method = typeof(HerdSpawnHook).GetMethod(nameof(Spawned),
                 BindingFlags.NonPublic | BindingFlags.Static)!;
-            new Harmony(Plugin.Guid).Patch(typeInfo, postfix: new HarmonyMethod(method));
+            new Harmony(Plugin.Guid).Patch(original, postfix: new HarmonyMethod(method));
 
             On = true;
             ModLog.Info("Herding objectives are noted as the game spawns them (no searching).");

@@ -226,10 +226,10 @@ internal static class LamaWatcher
             return null;
         }
 
-        // hookGap means the hook is installed and has not yet missed an objective. Example: with
+        // hookTrusted means the hook is installed and has not yet missed an objective. Example: with
         // the hook on, a search at now=100 sets the next one to 160; after a miss it would be 102.
-        var hookGap = HerdSpawnHook.On && !_hookMissed;
-        _nextLookup = now + (hookGap ? SafetyLookupSeconds : LookupSeconds);
+        var hookTrusted = HerdSpawnHook.On && !_hookMissed;
+        _nextLookup = now + (hookTrusted ? SafetyLookupSeconds : LookupSeconds);
 
         // Type list lookup.
         ModLog.StepOnce("lookup", "first FindObjectsOfType<HerdingObjectiveManager>");
@@ -259,7 +259,7 @@ internal static class LamaWatcher
 
         // A search found a running objective while the hook was trusted and had nothing pending,
         // so the hook missed it. This switches lookups to the 2 s interval for good.
-        if (hookGap && _spawned is null)
+        if (hookTrusted && _spawned is null)
         {
             _hookMissed = true;
             ModLog.Warn("The spawn hook did not report this herding objective; searching every 2 s from now on.");
