@@ -21,12 +21,11 @@ internal static class StateNames
     {
         if (string.IsNullOrEmpty(typeName))
             return "none";
-        string s = typeName!;
         // cut is the length of the middle part. Requiring it above zero keeps a bare
         // "HerdingTargetState" as it is instead of turning it into an empty name.
-        int cut = s.Length - Prefix.Length - Suffix.Length;
-        if (cut > 0 && s.StartsWith(Prefix, StringComparison.Ordinal) && s.EndsWith(Suffix, StringComparison.Ordinal))
-            return s.Substring(Prefix.Length, cut);
-        return s;
+        int cut = typeName.Length - Prefix.Length - Suffix.Length;
+        if (cut > 0 && typeName.StartsWith(Prefix, StringComparison.Ordinal) && typeName.EndsWith(Suffix, StringComparison.Ordinal))
+            return typeName.Substring(Prefix.Length, cut);
+        return typeName;
     }
 }

@@ -31,16 +31,15 @@ internal static class StateNames
             return "none";
         }
 
-        var name = typeName!;
         // Example: "HerdingTargetFollowState" has 24 characters, and 24 − 13 − 5 = 6, so
         // Substring(13, 6) gives "Follow". A bare "HerdingTargetState" has middle 0 and is kept
         // whole, and null or empty gives "none".
-        var middle = name.Length - Prefix.Length - Suffix.Length;
-        if (middle > 0 && name.StartsWith(Prefix, StringComparison.Ordinal) && name.EndsWith(Suffix, StringComparison.Ordinal))
+        var middle = typeName.Length - Prefix.Length - Suffix.Length;
+        if (middle > 0 && typeName.StartsWith(Prefix, StringComparison.Ordinal) && typeName.EndsWith(Suffix, StringComparison.Ordinal))
         {
-            return name.Substring(Prefix.Length, middle);
+            return typeName.Substring(Prefix.Length, middle);
         }
 
-        return name;
+        return typeName;
     }
 }
