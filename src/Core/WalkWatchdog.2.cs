@@ -24,7 +24,7 @@ internal sealed class WalkWatchdog
             return false;
         // Any other state ends the watch for good. A lama that stops and later walks on its own is
         // never stopped.
-        if (state != "Walking")
+        if (state != StateNames.Walking)
         {
             _since.Remove(lamaId);
             return false;

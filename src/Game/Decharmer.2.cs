@@ -62,16 +62,16 @@ internal static class Decharmer
         // own line from the middle.
         Vector3 zone = target.GetZonePosition();
         // Only x and z feed the spot. The lama's own height is kept for the target.
-        Vector3 now = target.transform.position;
+        Vector3 lamaPos = target.transform.position;
 
         float penRadius = HerdingObjectiveManager.ZoneRadius;
         FlatPoint spot = PenSpot.Pick(
-            new FlatPoint(now.x, now.z),
+            new FlatPoint(lamaPos.x, lamaPos.z),
             new FlatPoint(zone.x, zone.z),
             penRadius,
             (float)Rng.NextDouble(),
             (float)Rng.NextDouble());
-        Vector3 target_ = new(spot.X, now.y, spot.Z);
+        Vector3 to = new(spot.X, lamaPos.y, spot.Z);
 
         SpellBrigadeLamaPen.ModLog.StepOnce("walk-transition",
             "first walk: TransitionToWalkingState()");
@@ -87,12 +87,12 @@ internal static class Decharmer
             throw new InvalidOperationException("the lama is not in the walking state after TransitionToWalkingState()");
         SpellBrigadeLamaPen.ModLog.StepOnce("walk-target",
             "first walk: walking state targetPosition");
-        walking.targetPosition = target_;
+        walking.targetPosition = to;
         SpellBrigadeLamaPen.ModLog.StepOnce("walk-target-ok",
             "first walk: walking state targetPosition ok");
         SpellBrigadeLamaPen.ModLog.StepOnce("walk-towards",
             "first walk: WalkTowards()");
-        target.WalkTowards(target_);
+        target.WalkTowards(to);
         SpellBrigadeLamaPen.ModLog.StepOnce("walk-towards-ok",
             "first walk: WalkTowards() ok");
 

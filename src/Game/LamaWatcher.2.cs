@@ -175,11 +175,11 @@ internal static class LamaWatcher
 
     private static void Visit(HerdingTarget target, float now)
     {
-        LamaInfo now_;
+        LamaInfo before;
         try
         {
             ModLog.StepOnce("read", "first read of a HerdingTarget");
-            now_ = LamaSnapshot.Read(target);
+            before = LamaSnapshot.Read(target);
             ModLog.StepOnce("read-done", "first read of a HerdingTarget done");
         }
         catch (System.Exception ex)
@@ -191,33 +191,33 @@ internal static class LamaWatcher
         // Change lines are written only with LogLamas on. Decharms are logged either way.
         if (ModConfig.LogLamas.Value)
         {
-            string? line = Changes.Describe(now_);
+            string? line = Changes.Describe(before);
             if (line != null)
                 ModLog.Info(line);
         }
 
         // Written once per session, even across objectives.
-        if (now_.IsOwner == false)
+        if (before.IsOwner == false)
             ModLog.InfoOnce("not-host", "Not the host: the lamas' AI runs on the host's PC, so this mod leaves them alone here.");
 
         // A walk that has not ended long after the mod changed the lama, as happens when a
         // spot cannot be reached. Only stopped where the lama still walks, so a lama already
         // standing still is never poked.
-        if (Walks.ShouldStop(now_.Id, now_.State, now))
-            StopStuckWalk(target, now_.Id);
+        if (Walks.ShouldStop(before.Id, before.State, now))
+            StopStuckWalk(target, before.Id);
 
-        if (DecharmRule.ShouldDecharm(now_, Decharmed.Contains(now_.Id)) == false)
+        if (DecharmRule.ShouldDecharm(before, Decharmed.Contains(before.Id)) == false)
             return;
 
         // Marked before the attempt, so a decharm that throws is not retried on every heartbeat.
-        Decharmed.Add(now_.Id);
+        Decharmed.Add(before.Id);
         try
         {
-            bool ok = Decharmer.Decharm(target, now_);
+            bool ok = Decharmer.Decharm(target, before);
             // The watchdog starts even when steps failed. It only acts while the lama reads
             // Walking.
-            Walks.Started(now_.Id, now);
-            ModLog.Info("lama " + now_.Id + ": decharmed in the pen (was " + now_.State + ")"
+            Walks.Started(before.Id, now);
+            ModLog.Info("lama " + before.Id + ": decharmed in the pen (was " + before.State + ")"
                 + (ok ? "" : ", with errors (see the WARN lines above)") + ".");
         }
         catch (System.Exception ex)
